@@ -25,6 +25,8 @@ namespace Gluesync.Setup.Tests {
       // Mono reads its registry folder once per process: one for the whole run.
       Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Registry);
       Environment.SetEnvironmentVariable("GLUESYNC_PREFLIGHT_SKIP_NETWORK", "1");
+      // Install events go to a closed port on this machine unless a test listens.
+      Environment.SetEnvironmentVariable("GLUESYNC_TELEMETRY_URL", "http://127.0.0.1:9/telemetry");
       Paths.RootOverride = GsRoot;
     }
 
