@@ -223,8 +223,8 @@ namespace Gluesync.Setup {
           var reg = Tasks.Register("GluesyncUserLaunch", Tasks.UserLaunchXml(selfExe, "user-launch", account), _log);
           if (reg.ExitCode != 0) throw new InvalidOperationException("schtasks /Create exited " + reg.ExitCode + ": " + string.Join(" ", reg.AllLines));
           if (account.Length == 0) account = @"BUILTIN\Administrators";
-          Status.SaveState("userLaunchTask", @"\MOLO17\GluesyncUserLaunch", "userLaunchAccount", account);
-          _log.Write(@"Registered \MOLO17\GluesyncUserLaunch for " + account + " (Interactive, AtLogOn).");
+          Status.SaveState("userLaunchTask", Tasks.Folder + "GluesyncUserLaunch", "userLaunchAccount", account);
+          _log.Write("Registered " + Tasks.Folder + "GluesyncUserLaunch for " + account + " (Interactive, AtLogOn).");
         } catch (Exception e) { StopFailed(56, "launch", "register-user-launch", "Phase 2 done, but the user launch task could not be registered: " + e.Message); }
         bool loggedOn = Session.LoggedOn(installUserSid);
         string uStep = loggedOn ? "user-launch-started" : "await-user-logon";
