@@ -2,9 +2,10 @@
 # Start command for gluesync-setup.exe on this Linux machine, with the Windows host stood in for:
 #   stubs/host.sh <command> [options]
 # Prepares a scratch host once in $GLUESYNC_HOST (default /tmp/gluesync-host): Windows/ (a copy of
-# stubs/Windows, the SystemRoot), Program Files/ (ProgramW6432) and registry/ (MONO_REGISTRY_PATH,
-# Mono's stand-in for HKLM). It exports them, keeps the run on 127.0.0.1 (network checks skipped,
-# telemetry to stubs/telemetry-receiver.py's default port, a closed local proxy for the downloads),
+# stubs/Windows, the SystemRoot, with the download mirror of stubs/mirror.sh in Windows/downloads),
+# Program Files/ (ProgramW6432) and registry/ (MONO_REGISTRY_PATH, Mono's stand-in for HKLM).
+# It exports them, keeps the run on 127.0.0.1 (network checks skipped,
+# telemetry to stubs/telemetry-receiver.py's default port, a closed local proxy for other downloads),
 # cds into the scratch host and runs the built program under Mono.
 set -e
 repo="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
@@ -14,6 +15,7 @@ host="${GLUESYNC_HOST:-/tmp/gluesync-host}"
 if [ ! -d "$host/Windows" ]; then
   mkdir -p "$host/Program Files" "$host/registry"
   cp -a "$repo/stubs/Windows" "$host/Windows"
+  "$repo/stubs/mirror.sh" "$host/Windows/downloads"
   echo "host.sh: scratch host prepared in $host" >&2
 fi
 export SystemRoot="$host/Windows" ProgramW6432="$host/Program Files" MONO_REGISTRY_PATH="$host/registry"

@@ -4,7 +4,6 @@ using System.Net;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading.Tasks;
-using Microsoft.Win32;
 using Xunit;
 
 namespace Gluesync.Setup.Tests {
@@ -154,47 +153,42 @@ namespace Gluesync.Setup.Tests {
       Assert.Equal(2, Docker.RunningContainers());
     }
 
-    // engine and compose download from fixed hosts: a WinHTTP proxy at a closed local port fails them.
-    [Theory]
-    [InlineData("engine", "GS-RUN-012", "DOCKER_INSTALL_FAILED")]
-    [InlineData("compose", "GS-RUN-011", "COMPOSE_DOWNLOAD_FAILED")]
-    public void EngineAndComposeFailAtTheirDownload(string cmd, string code, string name) {
-      const string key = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\Connections";
-      byte[] proxy = Encoding.ASCII.GetBytes("127.0.0.1:9");
-      byte[] v = new byte[16 + proxy.Length + 4];
-      BitConverter.GetBytes(0x18).CopyTo(v, 0);
-      BitConverter.GetBytes(3).CopyTo(v, 8);
-      BitConverter.GetBytes(proxy.Length).CopyTo(v, 12);
-      proxy.CopyTo(v, 16);
-      using (RegistryKey k = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(key))
-        k.SetValue("WinHttpSettings", v, RegistryValueKind.Binary);
+    [Fact]
+    public void DownloadKitSavesTheKitInTheInstallFolder() {
+      Assert.Equal(0, Program.Main(new[] { "download-kit", "--install-folder", Install, "--kit-id", "0123456789ab" }));
+      Assert.True(File.Exists(Path.Combine(Install, "gluesync-kit.zip")));
+    }
+
+    [Fact]
+    public void DownloadKitOfAnUnpublishedKitFailsWithTheKitIdHint() {
+      Assert.Equal(1, Program.Main(new[] { "download-kit", "--install-folder", Install, "--kit-id", "ffffffffffff" }));
+      JObj s = Status.ReadStatus();
+      Assert.Equal("Failed", s.Str("result"));
+      Assert.Equal("GS-RUN-010", s.Str("errorCode"));
+      Assert.Equal(22L, s.Long("lastExitCode"));
+      Assert.StartsWith("Check the kit ID", s.Str("hint"));
+      Assert.False(File.Exists(Path.Combine(Install, "gluesync-kit.zip")));
+    }
+
+    [Fact]
+    public void EngineInstallsTheBinariesAndStartsTheService() {
+      string daemon = Path.Combine(Paths.ProgramData, @"docker\config", "daemon.json");
       try {
-        Status.SaveState("failures", 1L, "maxAttempts", 3L);
-        Assert.Equal(1, Program.Main(new[] { cmd, "--install-folder", Install }));
-        JObj s = Status.ReadStatus();
-        Assert.Equal("Failed", s.Str("result"));
-        Assert.Equal(code, s.Str("errorCode"));
-        Assert.Equal(name, s.Str("errorName"));
-        Assert.Equal(7L, s.Long("lastExitCode"));
-        Assert.True(s.Bool("retryPending"));
-        Assert.Equal(1L, s.Long("failures"));
+        Assert.Equal(0, Program.Main(new[] { "engine", "--install-folder", Install }));
+        foreach (string dir in new[] { Paths.DockerDir, Paths.System32 })
+          foreach (string exe in new[] { "docker.exe", "dockerd.exe" }) Assert.True(File.Exists(Path.Combine(dir, exe)));
+        Assert.Equal("json-file", Json.ParseObject(File.ReadAllText(daemon)).Str("log-driver"));
+        using (ServiceController sc = new ServiceController("docker")) Assert.Equal(ServiceControllerStatus.Running, sc.Status);
       } finally {
-        using (RegistryKey k = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(key, true))
-          k.DeleteValue("WinHttpSettings", false);
+        File.Delete(daemon); File.Delete(daemon + ".backup");
       }
     }
 
     [Fact]
-    public void EngineBinariesCopiedAndTheServiceStarted() {
-      Logger log = new Logger(Path.Combine(h.Root, "engine.log"));
-      string src = Path.Combine(ScratchHost.Repo, "stubs", "docker");
-      string[] targets = { Path.Combine(Paths.DockerDir, "dockerd.exe"), Path.Combine(Paths.System32, "dockerd.exe") };
-      Engine.CopyBinary(Path.Combine(src, "dockerd.exe"), targets, log);
-      foreach (string t in targets) Assert.Equal(File.ReadAllBytes(Path.Combine(src, "dockerd.exe")), File.ReadAllBytes(t));
-      Directory.CreateDirectory(Path.Combine(h.SystemRoot, "services"));
-      File.WriteAllText(Path.Combine(h.SystemRoot, "services", "docker"), "Stopped");  // as dockerd --register-service leaves it
-      Engine.StartService(log);
-      using (ServiceController sc = new ServiceController("docker")) Assert.Equal(ServiceControllerStatus.Running, sc.Status);
+    public void ComposeInstallsDockerComposeInBothFolders() {
+      Assert.Equal(0, Program.Main(new[] { "compose" }));
+      Assert.True(File.Exists(Path.Combine(Paths.DockerDir, "docker-compose.exe")));
+      Assert.True(File.Exists(Path.Combine(Paths.System32, "docker-compose.exe")));
     }
   }
 }

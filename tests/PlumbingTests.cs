@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Gluesync.Setup.Tests {
@@ -73,6 +74,29 @@ namespace Gluesync.Setup.Tests {
       ProcResult slow = Proc.Run("sleep", "5", 300, null, "t", false, null, null);
       Assert.Equal(-1, slow.ExitCode);
       Assert.Contains("timed out", slow.OutText);
+    }
+
+    [Fact]
+    public void ProxyPrefersTheMachineWinHttpSetting() {
+      using (new ScratchHost()) {
+        string key = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\Connections";
+        byte[] proxy = System.Text.Encoding.ASCII.GetBytes("127.0.0.1:3128");
+        byte[] v = new byte[20 + proxy.Length];
+        BitConverter.GetBytes(0x28).CopyTo(v, 0);
+        BitConverter.GetBytes(3).CopyTo(v, 8);
+        BitConverter.GetBytes(proxy.Length).CopyTo(v, 12);
+        proxy.CopyTo(v, 16);
+        using (RegistryKey b = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+        using (RegistryKey k = b.CreateSubKey(key)) k.SetValue("WinHttpSettings", v, RegistryValueKind.Binary);
+        try {
+          ProxyInfo p = Proxy.System("https://downloads.example/x.zip");
+          Assert.Equal("http://127.0.0.1:3128", p.Uri);
+          Assert.Equal("winhttp", p.Source);
+        } finally {
+          using (RegistryKey b = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)) b.DeleteSubKeyTree(key);
+        }
+        Assert.Null(Proxy.System("https://downloads.example/x.zip").Uri);
+      }
     }
 
     static List<string> KeysOf(JObj o) {
