@@ -4,9 +4,9 @@
 # Prepares a scratch host once in $GLUESYNC_HOST (default /tmp/gluesync-host): Windows/ (a copy of
 # stubs/Windows, the SystemRoot, with the download mirror of stubs/mirror.sh in Windows/downloads),
 # Program Files/ (ProgramW6432) and registry/ (MONO_REGISTRY_PATH, Mono's stand-in for HKLM).
-# It exports them, keeps the run on 127.0.0.1 (network checks skipped,
-# telemetry to stubs/telemetry-receiver.py's default port, a closed local proxy for other downloads),
-# cds into the scratch host and runs the built program under Mono.
+# It exports them, keeps the run on 127.0.0.1 (network checks skipped, telemetry to
+# stubs/telemetry-receiver.py's default port, a closed local proxy for other downloads), cds into
+# the scratch host and runs the built program under Mono.
 set -e
 repo="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
 exe="$repo/src/bin/Release/net48/gluesync-setup.exe"

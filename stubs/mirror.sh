@@ -11,8 +11,8 @@ stubs="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 mkdir -p "$1"; out="$(cd "$1" && pwd)"
 tmp="$(mktemp -d)"; trap 'rm -rf "$tmp"' EXIT
 mkdir "$tmp/docker"
-mcs -nologo -out:"$tmp/docker/docker.exe" "$stubs/docker/launcher.cs" \
-  $(for n in docker dockerd docker-compose; do printf -- '-resource:%s,%s.exe ' "$stubs/docker/$n.exe" "$n"; done)
+res=(); for n in docker dockerd docker-compose; do res+=("-resource:$stubs/docker/$n.exe,$n.exe"); done
+mcs -nologo -out:"$tmp/docker/docker.exe" "$stubs/docker/launcher.cs" "${res[@]}"
 cp "$tmp/docker/docker.exe" "$tmp/docker/dockerd.exe"
 engine="$out/download.docker.com/win/static/stable/x86_64"
 compose="$out/github.com/docker/compose/releases/download/v2.39.3"
