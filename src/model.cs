@@ -70,7 +70,7 @@ namespace Gluesync.Setup {
 
     // Atomic replace with retry (antivirus mid-scan etc).
     public static void WriteAtomic(string path, object value) {
-      Directory.CreateDirectory(Path.GetDirectoryName(path));
+      Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
       string txt = Json.Serialize(value, true);
       string tmp = path + ".tmp";
       File.WriteAllText(tmp, txt, new UTF8Encoding(true));

@@ -39,9 +39,11 @@ namespace Gluesync.Setup.Tests {
     [InlineData("report", 120)]
     public void ABlockStopsWithItsCode(string cmd, int exit) {
       using (var h = new ScratchHost()) {
-        string outFile = Path.Combine(h.Root, "out.json");
-        Assert.Equal(exit, WithDisableMsi(2, () => Program.Main(new[] { cmd, "--install-folder", h.Root, "--out-file", outFile, "--json" })));
-        JObj rep = JsonFile.Read(outFile);
+        string cwd = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = h.Root;  // --out-file as a bare file name
+        try { Assert.Equal(exit, WithDisableMsi(2, () => Program.Main(new[] { cmd, "--install-folder", h.Root, "--out-file", "out.json", "--json" }))); }
+        finally { Environment.CurrentDirectory = cwd; }
+        JObj rep = JsonFile.Read(Path.Combine(h.Root, "out.json"));
         Assert.Equal("block", rep.Str("result"));
         Assert.Equal("GS-PRE-020", rep.Str("errorCode"));
         Assert.Equal(120L, rep.Long("exitCode"));
@@ -230,6 +232,7 @@ namespace Gluesync.Setup.Tests {
     [Theory]
     [InlineData("Error response from daemon: open C:\\ProgramData\\docker\\x: Access is denied.", true)]
     [InlineData("The file was quarantined", true)]
+    [InlineData("Error response from daemon: pull access denied for gluesync/core-hub, repository does not exist", false)]
     [InlineData("Pulling core-hub ... done", false)]
     public void AvBlockText(string line, bool found) {
       string ev = Preflight.FindAvBlockText(new[] { "Starting", line });
@@ -259,6 +262,17 @@ namespace Gluesync.Setup.Tests {
     public void ClassifyMapsPreflightExitCodes(int code, string tel, string detail, string name) {
       Failure f = Resume.Classify(code, "", null);
       Assert.Equal(new[] { tel, detail, name }, new[] { f.Tel, f.Detail, f.Name });
+    }
+
+    [Fact]
+    public void ClassifyNamesTheFailingActionOfThePhase2MsiLog() {
+      using (var h = new ScratchHost()) {
+        string log = Path.Combine(h.Root, "msi-phase2.log");
+        File.WriteAllLines(log, new[] { "Action ended 14:31:04: CostFinalize. Return value 1.",
+                                        "Action ended 14:31:05: DownloadDockerCompose. Return value 3." });
+        Failure f = Resume.Classify(40, log, null);
+        Assert.Equal(new[] { "COMPOSE_DOWNLOAD_FAILED", "GS-RUN-040", "DownloadDockerCompose" }, new[] { f.Tel, f.Detail, f.Evidence });
+      }
     }
   }
 }

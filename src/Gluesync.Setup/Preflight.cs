@@ -278,7 +278,7 @@ namespace Gluesync.Setup {
     // Evidence from a launch log that security software is in the way.
     public static string FindAvBlockText(IEnumerable<string> lines) {
       foreach (string l in lines ?? new string[0])
-        if (Regex.IsMatch(l ?? "", @"(?i)access (is )?denied|access to the path .* is denied|virus|quarantin|blocked by (your |the )?(antivirus|anti-virus|security software)"))
+        if (Regex.IsMatch(l ?? "", @"(?i)(?<!pull )access (is )?denied|access to the path .* is denied|virus|quarantin|blocked by (your |the )?(antivirus|anti-virus|security software)"))
           return "launch log: " + l.Trim();
       return "";
     }

@@ -84,7 +84,7 @@ namespace Gluesync.Setup {
 
         private static void ExtractOverwrite(string zip, string dest) {
             using (var archive = ZipFile.OpenRead(zip)) {
-                string full = Path.GetFullPath(dest);
+                string full = Path.GetFullPath(dest).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 foreach (ZipArchiveEntry e in archive.Entries) {
                     string target = Path.GetFullPath(Path.Combine(full, e.FullName));
                     if (!target.StartsWith(full, StringComparison.OrdinalIgnoreCase))

@@ -34,7 +34,7 @@ namespace Gluesync.Setup {
           if (!string.IsNullOrEmpty(msiLog) && File.Exists(msiLog)) {
             try {
               string[] lines = File.ReadAllLines(msiLog);
-              foreach (var l in lines) { var m = System.Text.RegularExpressions.Regex.Match(l, @"Action ended [^:]*: (\w+)\. Return value 3"); if (m.Success) { roll = m.Groups[1].Value; break; } }
+              foreach (var l in lines) { var m = System.Text.RegularExpressions.Regex.Match(l, @"Action ended [\d:]+: (\w+)\. Return value 3"); if (m.Success) { roll = m.Groups[1].Value; break; } }
               det = string.Join("\n", lines.Skip(Math.Max(0, lines.Length - 400)).Concat(evidence));
             } catch { }
           }
