@@ -128,11 +128,11 @@ namespace Gluesync.Setup {
       JObj prev = JsonFile.Read(Paths.StatusPath);
       // startedUtc resets at preflight and at phase1 start, unless phase1 starts while the
       // preflight is still in progress; then startedUtc stays.
-      bool phase1_in_progress = prev != null && prev.Str("phase") == "preflight"
+      bool preflightInProgress = prev != null && prev.Str("phase") == "preflight"
                                 && prev.Str("result") == "InProgress";
-      bool reset_started = a.Phase == "preflight"
-                           || (a.Phase == "phase1" && a.Step == "start" && !phase1_in_progress);
-      string startedUtc = (prev != null && !string.IsNullOrEmpty(prev.Str("startedUtc")) && !reset_started)
+      bool resetStarted = a.Phase == "preflight"
+                           || (a.Phase == "phase1" && a.Step == "start" && !preflightInProgress);
+      string startedUtc = (prev != null && !string.IsNullOrEmpty(prev.Str("startedUtc")) && !resetStarted)
                           ? prev.Str("startedUtc") : now;
 
       JObj logs = new JObj();
@@ -176,7 +176,7 @@ namespace Gluesync.Setup {
         status["severity"] = "block";
         status["hint"] = a.Hint == null ? "" : a.Hint;
       }
-      bool carry = prev != null && !reset_started;
+      bool carry = prev != null && !resetStarted;
       if (a.Warnings != null) status["warnings"] = a.Warnings;
       else if (carry && prev.Has("warnings")) status["warnings"] = prev["warnings"];
       if (a.Checks != null) status["checks"] = a.Checks;
@@ -246,7 +246,7 @@ namespace Gluesync.Setup {
 
     // Marks a resume-path failure as retry pending, with the failure count and the attempt
     // limit taken from state.json.
-    internal static void ResumeDecides(StatusArgs a) {
+    internal static void MarkRetryPending(StatusArgs a) {
       JObj state = Status.ReadState();
       a.RetryPending = true;
       a.Failures = state != null ? (state.Long("failures") ?? 0L) : 0L;
@@ -301,7 +301,7 @@ namespace Gluesync.Setup {
         a.LastExitCode = (long)(exit != 0 ? exit : 1);
         a.Message = msg; a.Logs = Status.Logs("download", dl.FilePath);
         a.ErrorCode = detail; a.ErrorName = errorCode; a.Hint = hint;
-        if (phase == "phase2") ResumeDecides(a);
+        if (phase == "phase2") MarkRetryPending(a);
         Status.Write(a);
       } catch (Exception e) { say("status write failed: " + e.Message); }
 

@@ -13,9 +13,9 @@ namespace Gluesync.Setup {
             installFolder = Paths.NormalizeFolder(installFolder);
             if (string.IsNullOrEmpty(version)) version = Docker.VersionFor(Os.Build());
             string zipPath = Path.Combine(installFolder, "docker.zip");
-            int g = Download.Run(Docker.ZipUrl(version), zipPath, "DOCKER_INSTALL_FAILED", "",
+            int exit = Download.Run(Docker.ZipUrl(version), zipPath, "DOCKER_INSTALL_FAILED", "",
                                   "download-docker", "phase2", 1L, log);
-            if (g != 0) return g;
+            if (exit != 0) return exit;
             try {
                 string extractDir = Path.Combine(installFolder, "docker");
                 if (Directory.Exists(extractDir)) {
@@ -50,14 +50,14 @@ namespace Gluesync.Setup {
                     StatusArgs st = new StatusArgs();
                     st.Phase = "phase2"; st.Step = "install-docker"; st.Result = "Failed";
                     st.LastExitCode = 1; st.Message = "Docker engine install failed: " + e.Message;
-                    st.Logs = Status.Logs(new string[] { "engine", log.FilePath });
+                    st.Logs = Status.Logs("engine", log.FilePath);
                     st.ErrorCode = "GS-RUN-012";
                     st.ErrorName = "DOCKER_INSTALL_FAILED";
                     st.Hint = "See " + log.FilePath + ". If an antivirus is installed, exclude " +
                               "C:\\ProgramData\\docker (the data-root, including windowsfilter), " +
                               "C:\\Program Files\\Docker\\dockerd.exe, docker.exe, docker-compose.exe, " +
                               "C:\\Windows\\System32\\vmcompute.exe, vmwp.exe.";
-                    Download.ResumeDecides(st);
+                    Download.MarkRetryPending(st);
                     Status.Write(st);
                 } catch { }
                 return 1;
@@ -68,10 +68,10 @@ namespace Gluesync.Setup {
         public static int InstallCompose(Logger log) {
             Directory.CreateDirectory(Paths.DockerDir);
             string dest = Path.Combine(Paths.DockerDir, "docker-compose.exe");
-            int g = Download.Run(Docker.ComposeUrl, dest,
+            int exit = Download.Run(Docker.ComposeUrl, dest,
                                   "COMPOSE_DOWNLOAD_FAILED", "", "download-compose", "phase2",
                                   1L, log);
-            if (g != 0) return g;
+            if (exit != 0) return exit;
             try {
                 File.Copy(dest, Path.Combine(Paths.System32, "docker-compose.exe"), true);
                 log.Write("docker-compose.exe copied to " + Paths.System32);

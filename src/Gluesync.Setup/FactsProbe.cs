@@ -77,17 +77,17 @@ namespace Gluesync.Setup {
             f.DockerPaths = new string[] { dockerRoot, Path.Combine(Paths.ProgramData, "docker"), installFolder }
                 .Distinct(StringComparer.Ordinal).ToList();
             var roles = new List<KeyValuePair<string, List<string>>>();
-            foreach (string[] org in new string[][] {
+            foreach (string[] pathRole in new string[][] {
                 new string[] { Environment.GetEnvironmentVariable("SystemDrive") ?? "C:", "system drive" },
                 new string[] { dockerRoot, "Docker data-root" },
                 new string[] { installFolder, "install folder" } }) {
-                Match m = Regex.Match(org[0] ?? "", @"^([A-Za-z]:)");
+                Match m = Regex.Match(pathRole[0] ?? "", @"^([A-Za-z]:)");
                 if (!m.Success) continue;
                 string drive = m.Groups[1].Value.ToUpperInvariant();
                 KeyValuePair<string, List<string>> slot = default(KeyValuePair<string, List<string>>);
                 foreach (var x in roles) if (x.Key == drive) { slot = x; break; }
                 if (slot.Key == null) { slot = new KeyValuePair<string, List<string>>(drive, new List<string>()); roles.Add(slot); }
-                slot.Value.Add(org[1]);
+                slot.Value.Add(pathRole[1]);
             }
             // Each distinct drive is queried once.
             foreach (var pair in roles) {
@@ -172,7 +172,7 @@ namespace Gluesync.Setup {
                 isElevated = false;
                 return false;
             }
-            isElevated = elevated != null ? elevated.Value : (bool?)isElev ?? false;
+            isElevated = elevated != null ? elevated.Value : isElev;
             isAdmin = isElevated || ((groups != null) && isMember);
             return true;
         }

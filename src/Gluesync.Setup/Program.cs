@@ -107,12 +107,12 @@ namespace Gluesync.Setup
             {
                 if (String.IsNullOrEmpty(installFolder)) installFolder = Path.GetDirectoryName(typeof(Program).Assembly.Location);
                 installFolder = Paths.NormalizeFolder(installFolder);
-                var acceptList = Preflight.AcceptList(accept + "," + System.Environment.GetEnvironmentVariable("GLUESYNC_ACCEPT"));
-                string m = mode == "report" ? "report" : "msi";
+                var acceptList = Preflight.AcceptList(accept + "," + Environment.GetEnvironmentVariable("GLUESYNC_ACCEPT"));
+                string context = mode == "report" ? "report" : "msi";
                 log.Write("Gluesync preflight (" + mode + ", setup wizard) " + installerVersion + ", install folder " + installFolder +
                     (acceptList.Count > 0 ? ", accepted: " + String.Join(",", acceptList) : ""));
-                var checks = Preflight.Run(FactsProbe.Gather(installFolder, m, false), m, acceptList);
-                var rep = Preflight.MakeReport(checks, m);
+                var checks = Preflight.Run(FactsProbe.Gather(installFolder, context, false), context, acceptList);
+                var rep = Preflight.MakeReport(checks, context);
                 foreach (var line in Preflight.FormatLines(checks)) log.Write(line);
                 log.Write("Preflight result: " + rep.Result + (rep.ErrorCode != null ? " (" + rep.ErrorCode + " " + rep.ErrorName + ", exit " + rep.ExitCode + ")" : ""));
                 JObj json = rep.ToJson();
@@ -133,7 +133,7 @@ namespace Gluesync.Setup
                     report.Add(""); report.Add("Details: " + Paths.Log("preflight.json") + " and status.json");
                     lines = report;
                 }
-                try { System.IO.File.WriteAllLines(msiFail, lines, new System.Text.UTF8Encoding(true)); } catch { }
+                try { File.WriteAllLines(msiFail, lines, new UTF8Encoding(true)); } catch { }
                 Status.SaveState(new object[] {
                     "installId", Text.NewInstallId(), "installIdSession", "phase1",
                     "installerVersion", installerVersion, "telemetryEnabled", !Text.FlagOff(telemetry),
@@ -166,7 +166,7 @@ namespace Gluesync.Setup
             {
                 string msg = "GS-RUN-091 PREFLIGHT_EXCEPTION: the check itself failed: " + ex.Message;
                 log.Write(msg);
-                if (mode == "msi") { try { System.IO.File.WriteAllText(msiFail, msg, new System.Text.UTF8Encoding(true)); } catch { } }
+                if (mode == "msi") { try { File.WriteAllText(msiFail, msg, new UTF8Encoding(true)); } catch { } }
                 try { Console.Error.WriteLine(msg); } catch { }
                 return 91;
             }
