@@ -73,20 +73,20 @@ namespace Gluesync.Setup {
         try { Telemetry.MsiFailure(failure.Tel, failure.Detail, "", _log); } catch (Exception e) { _log.Write("install_failed error (ignored): " + e.Message); }
       }
       if (result == "Succeeded") { try { Telemetry.MsiSuccess("silent", _log); } catch (Exception e) { _log.Write("telemetry error (ignored): " + e.Message); } }
-      if (removeTask) Tasks.Delete("GluesyncInstallerResume", _log);
+      if (removeTask) Tasks.Delete(Tasks.ResumeName, _log);
       throw new RunnerExit(code);
     }
 
     /// <summary>A run that did not succeed counts as a failure of the step. The exit code is always classified
-    /// into a chargeable-tier contact (the GUI section reads it).</summary>
+    /// into a catalog failure, kept in state.json for the final failure report.</summary>
     void StopFailed(int code, string phase, string step, string what, Dictionary<string, string> logs = null,
                     Failure failure = null, string hint = "") {
-      long f = AddFailure(); long mx = Max(); bool given = f >= mx;
+      long f = AddFailure(); long mx = Max(); bool gaveUp = f >= mx;
       if (failure == null) failure = Classify(code, "", null);
       try { Status.SaveState("failureTel", failure.Tel, "failureDetail", failure.Detail, "failureExit", (long)code); } catch (Exception e) { _log.Write("state write failed: " + e.Message); }
       if (failure.Evidence.Length > 0) _log.Write("failure evidence: " + failure.Evidence);  // log only, never sent
-      Stop(code, phase, step, "Failed", what + " (failure " + f + "/" + mx + (given ? "" : "; the resume task retries this step in about 5 min") + ").",
-           given, logs, failure, hint, !given, f, mx);
+      Stop(code, phase, step, "Failed", what + " (failure " + f + "/" + mx + (gaveUp ? "" : "; the resume task retries this step in about 5 min") + ").",
+           gaveUp, logs, failure, hint, !gaveUp, f, mx);
     }
 
     /// <summary>Success when Docker is up with the platform containers running, which is the product's own
@@ -136,16 +136,16 @@ namespace Gluesync.Setup {
       _installFolder = !string.IsNullOrEmpty(_state.Str("installFolder")) ? _state.Str("installFolder") : Paths.DefaultInstallFolder;
       string installMode = !string.IsNullOrEmpty(_state.Str("installMode")) ? _state.Str("installMode") : "silent";
       bool phase2Done = _state.Bool("phase2Done");
-      long max = Max(); JObj jobSt = Status.ReadStatus();
+      long max = Max(); JObj status = Status.ReadStatus();
       _log.Write("installMode=" + installMode + " phase2Done=" + phase2Done + " failures=" + Failures() + "/" + max
-        + " status=" + (jobSt != null ? jobSt.Str("phase") + "/" + jobSt.Str("step") + "/" + jobSt.Str("result") : "none"));
+        + " status=" + (status != null ? status.Str("phase") + "/" + status.Str("step") + "/" + status.Str("result") : "none"));
 
-      if (jobSt != null && (jobSt.Str("result") == "Succeeded" || jobSt.Str("result") == "PendingUserLaunch")) {  // the elevated user-launch task owns Succeeded now
-        _log.Write("Nothing to do (status " + jobSt.Str("result") + ").");
-        Tasks.Delete("GluesyncInstallerResume", _log);
+      if (status != null && (status.Str("result") == "Succeeded" || status.Str("result") == "PendingUserLaunch")) {  // the elevated user-launch task owns Succeeded now
+        _log.Write("Nothing to do (status " + status.Str("result") + ").");
+        Tasks.Delete(Tasks.ResumeName, _log);
         return 0;
       }
-      if (installMode == "silent" && (phase2Done || (jobSt != null && (jobSt.Str("phase") == "launch" || jobSt.Str("phase") == "done"))))
+      if (installMode == "silent" && (phase2Done || (status != null && (status.Str("phase") == "launch" || status.Str("phase") == "done"))))
         CompleteIfPlatformUp("verified: docker running with containers up", 0);
       if (Failures() >= max)
         Stop(60, phase2Done ? "launch" : "phase2", "resume-start", "Failed", "Gave up after " + max + " failures. Collect diagnostics and contact support.", true);
@@ -220,11 +220,11 @@ namespace Gluesync.Setup {
         try {
           account = installUserSid.Length > 0 ? Session.AccountFromSid(installUserSid) : "";
           string selfExe = Path.Combine(Paths.GsRoot, "gluesync-setup.exe");
-          var reg = Tasks.Register("GluesyncUserLaunch", Tasks.UserLaunchXml(selfExe, "user-launch", account), _log);
+          var reg = Tasks.Register(Tasks.UserLaunchName, Tasks.UserLaunchXml(selfExe, "user-launch", account), _log);
           if (reg.ExitCode != 0) throw new InvalidOperationException("schtasks /Create exited " + reg.ExitCode + ": " + string.Join(" ", reg.AllLines));
           if (account.Length == 0) account = @"BUILTIN\Administrators";
-          Status.SaveState("userLaunchTask", Tasks.Folder + "GluesyncUserLaunch", "userLaunchAccount", account);
-          _log.Write("Registered " + Tasks.Folder + "GluesyncUserLaunch for " + account + " (Interactive, AtLogOn).");
+          Status.SaveState("userLaunchTask", Tasks.Folder + Tasks.UserLaunchName, "userLaunchAccount", account);
+          _log.Write("Registered " + Tasks.Folder + Tasks.UserLaunchName + " for " + account + " (Interactive, AtLogOn).");
         } catch (Exception e) { StopFailed(56, "launch", "register-user-launch", "Phase 2 done, but the user launch task could not be registered: " + e.Message); }
         bool loggedOn = Session.LoggedOn(installUserSid);
         string uStep = loggedOn ? "user-launch-started" : "await-user-logon";
@@ -232,11 +232,11 @@ namespace Gluesync.Setup {
                                 : "Phase 2 done; the launch window opens when " + account + " signs in.";
         Status.Write(new StatusArgs { Phase = "launch", Step = uStep, Result = "PendingUserLaunch", LastExitCode = 0L, Message = uMsg, Logs = Status.Logs("userLaunch", Paths.Log("user-launch.log")) });
         if (loggedOn) {
-          if (Tasks.Run("GluesyncUserLaunch", _log)) _log.Write("User launch task started now (user signed in).");
+          if (Tasks.Run(Tasks.UserLaunchName, _log)) _log.Write("User launch task started now (user signed in).");
           else _log.Write("schtasks /Run failed; the AtLogOn trigger still fires at the next sign-in.");
         }
         _log.Write("EXIT 0 (PendingUserLaunch): " + uMsg);
-        Tasks.Delete("GluesyncInstallerResume", _log);
+        Tasks.Delete(Tasks.ResumeName, _log);
         return 0;
       }
       CompleteIfPlatformUp("verified after phase 2: containers already up", 0);  // the common successful path: done, no launch
@@ -277,10 +277,10 @@ namespace Gluesync.Setup {
             && (cur.Str("phase") == "launch" || cur.Str("phase") == "done")
             && (cur.Str("step") == "user-launch" || cur.Str("step") == "complete")) {
           log.Write("Launch already " + cur.Str("result") + " (step " + cur.Str("step") + "); nothing to do.");
-          Tasks.Delete("GluesyncUserLaunch", log);
+          Tasks.Delete(Tasks.UserLaunchName, log);
           return 0;
         }
-        Tasks.Delete("GluesyncUserLaunch", log);  // a re-run never piles another GluesyncUserLaunch on logon
+        Tasks.Delete(Tasks.UserLaunchName, log);  // a re-run never piles another GluesyncUserLaunch on logon
         try { Console.Title = "Gluesync platform launch"; } catch { }
         JObj st = Status.ReadState(); string folder = st != null && !string.IsNullOrEmpty(st.Str("installFolder")) ? st.Str("installFolder") : Paths.DefaultInstallFolder;
         log.Write("Window opened as " + Environment.UserDomainName + "\\" + Environment.UserName + "; starting the platform in " + folder);

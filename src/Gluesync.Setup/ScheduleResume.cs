@@ -39,8 +39,8 @@ namespace Gluesync.Setup
                 string resumeHost = Path.Combine(Paths.GsRoot, "gluesync-setup.exe");
 
                 // Phase-1 facts recorded earlier (reboot flag).
-                JObj s0 = Status.ReadState();
-                bool pendingReboot = s0 != null && s0.Bool("rebootPending");
+                JObj saved = Status.ReadState();
+                bool pendingReboot = saved != null && saved.Bool("rebootPending");
                 string mode = Status.ResolveInstallMode(installMode, uiLevel);
 
                 // GUI mode runs inside the installing user's session. If no user is passed,
@@ -59,13 +59,13 @@ namespace Gluesync.Setup
                 bool telemetryOn = !Text.FlagOff(telemetry);
                 bool telemetryTestOn = Text.FlagOn(telemetryTest);
                 string installId = null;
-                if (s0 != null && Text.IsInstallId(s0.Str("installId")))
+                if (saved != null && Text.IsInstallId(saved.Str("installId")))
                 {
                     DateTime t;
-                    if (!string.IsNullOrEmpty(s0.Str("preflightUtc")) && DateTime.TryParse(s0.Str("preflightUtc"), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out t))
+                    if (!string.IsNullOrEmpty(saved.Str("preflightUtc")) && DateTime.TryParse(saved.Str("preflightUtc"), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out t))
                     {
                         TimeSpan age = DateTime.UtcNow - t.ToUniversalTime();
-                        if (age.TotalHours >= 0 && age.TotalHours < 12) installId = s0.Str("installId");
+                        if (age.TotalHours >= 0 && age.TotalHours < 12) installId = saved.Str("installId");
                     }
                 }
                 if (installId == null) installId = Text.NewInstallId();
@@ -100,16 +100,16 @@ namespace Gluesync.Setup
                 log.Write("Boot marker set (BootId=" + bootId + ").");
 
                 // Register the resume task that launches the elevated MSI host.
-                ProcResult cs = Tasks.Register("GluesyncInstallerResume", Tasks.ResumeXml(resumeHost, "resume"), log);
-                if (cs.ExitCode != 0) throw new InvalidOperationException("schtasks /Create failed (exit " + cs.ExitCode + "): " + string.Join(" ", cs.AllLines));
-                string q = Tasks.Query("GluesyncInstallerResume") ?? "";
-                File.WriteAllText(Paths.Log("resume-task.xml"), q);
-                log.Append(q);
-                int trig = Regex.Matches(q, @"<(BootTrigger|TimeTrigger)[ >]").Count;
-                bool disabled = Regex.IsMatch(q, @"<Settings>[\s\S]*?<Enabled>false</Enabled>[\s\S]*?</Settings>");
-                log.Write("Registered \\CALVEBEX\\GluesyncInstallerResume (SYSTEM; AtStartup, no delay + every 5 min for 1 day); triggers=" + trig + ".");
+                ProcResult created = Tasks.Register(Tasks.ResumeName, Tasks.ResumeXml(resumeHost, "resume"), log);
+                if (created.ExitCode != 0) throw new InvalidOperationException("schtasks /Create failed (exit " + created.ExitCode + "): " + string.Join(" ", created.AllLines));
+                string taskXml = Tasks.Query(Tasks.ResumeName) ?? "";
+                File.WriteAllText(Paths.Log("resume-task.xml"), taskXml);
+                log.Append(taskXml);
+                int triggers = Regex.Matches(taskXml, @"<(BootTrigger|TimeTrigger)[ >]").Count;
+                bool disabled = Regex.IsMatch(taskXml, @"<Settings>[\s\S]*?<Enabled>false</Enabled>[\s\S]*?</Settings>");
+                log.Write("Registered " + Tasks.Folder + Tasks.ResumeName + " (SYSTEM; AtStartup, no delay + every 5 min for 1 day); triggers=" + triggers + ".");
 
-                if (q.Length == 0 || disabled || trig < 2) throw new InvalidOperationException("Resume task self-check failed (disabled=" + disabled + ", triggers=" + trig + ").");
+                if (taskXml.Length == 0 || disabled || triggers < 2) throw new InvalidOperationException("Resume task self-check failed (disabled=" + disabled + ", triggers=" + triggers + ").");
                 Status.SaveState("resumeTaskRegisteredUtc", Utc.Now());
                 // Clear the RunOnce value so a logon can not start a competing phase-2 attempt.
                 try { using (var rk = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64).OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\RunOnce", true)) if (rk != null) rk.DeleteValue("GluesyncInstaller", false); } catch { }
@@ -121,7 +121,7 @@ namespace Gluesync.Setup
                 else
                 {
                     Status.Write(new StatusArgs { Phase = "phase1", Step = "schedule-resume", Result = "InProgress", LastExitCode = 0L, Message = "Phase 1 done, no reboot needed; phase 2 starts as soon as this msiexec session ends.", Logs = Status.Logs("resume", Paths.Log("resume.log")) });
-                    Tasks.Run("GluesyncInstallerResume", log);
+                    Tasks.Run(Tasks.ResumeName, log);
                     log.Write("Started the resume task now (no reboot pending).");
                 }
                 return 0;

@@ -44,8 +44,7 @@ namespace Gluesync.Setup
             if (!String.IsNullOrEmpty(account))
             {
                 principal = "<Principal id=\"Author\"><UserId>" + Esc(account) + "</UserId><LogonType>InteractiveToken</LogonType><RunLevel>HighestAvailable</RunLevel></Principal>";
-                string uid = Esc(account);
-                logon = "<LogonTrigger><Enabled>true</Enabled><UserId>" + uid + "</UserId></LogonTrigger>";
+                logon = "<LogonTrigger><Enabled>true</Enabled><UserId>" + Esc(account) + "</UserId></LogonTrigger>";
             }
             else
             {
@@ -76,7 +75,7 @@ namespace Gluesync.Setup
             string xmlFile = Path.Combine(Paths.LogDir, name + "-task.xml");
             File.WriteAllText(xmlFile, xml, System.Text.Encoding.Unicode);
             var r = Proc.Run(Schtasks, Proc.Join("/Create", "/TN", Folder + name, "/XML", xmlFile, "/F"), 60000, log, "schtasks", false, null, null);
-            if (log != null) log.Write("schtasks /Create \\CALVEBEX\\" + name + " exit " + r.ExitCode);
+            if (log != null) log.Write("schtasks /Create " + Folder + name + " exit " + r.ExitCode);
             return r;
         }
 
@@ -89,7 +88,7 @@ namespace Gluesync.Setup
         public static void Delete(string name, Logger log)
         {
             var r = Proc.Run(Schtasks, Proc.Join("/Delete", "/TN", Folder + name, "/F"), 60000, null, "native", false, null, null);
-            if (log != null) log.Write(r.ExitCode == 0 ? "Task \\CALVEBEX\\" + name + " removed." : "Could not remove the task \\CALVEBEX\\" + name + " (exit " + r.ExitCode + ").");
+            if (log != null) log.Write(r.ExitCode == 0 ? "Task " + Folder + name + " removed." : "Could not remove the task " + Folder + name + " (exit " + r.ExitCode + ").");
         }
 
         // Exported task XML (null when the task does not exist).
