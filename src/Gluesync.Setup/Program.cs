@@ -13,7 +13,7 @@ namespace Gluesync.Setup
             for (int i = from; i < a.Length; i++)
             {
                 string k = a[i];
-                if (k.StartsWith("--") || k.StartsWith("-"))
+                if (k.StartsWith("-"))
                 {
                     k = k.TrimStart('-');
                     string v = "true";
