@@ -74,6 +74,13 @@ namespace Gluesync.Setup.Tests {
       ProcResult slow = Proc.Run("sleep", "5", 300, null, "t", false, null, null);
       Assert.Equal(-1, slow.ExitCode);
       Assert.Contains("timed out", slow.OutText);
+      ProcResult killed = Proc.Run("sh", Proc.Join("-c", "(sleep 1; echo late) & wait"), 300, null, "t", false, null, null);
+      Assert.Contains("late", killed.OutText);
+    }
+
+    [Fact]
+    public void NormalizeFolderKeepsADriveRoot() {
+      Assert.Equal(@"C:\", Paths.NormalizeFolder(@"C:\."));
     }
 
     [Fact]

@@ -42,6 +42,17 @@ namespace Gluesync.Setup.Tests {
       }
     }
 
+    [Fact]
+    public void PlatformUpSeesContainersStartedDuringTheLastWait() {
+      using (var h = new ScratchHost()) {
+        string dir = Install(h, true, "Running");
+        var up = new Thread(() => { Thread.Sleep(2000); Launch.Run(dir, false, null); });
+        up.Start();
+        Assert.True(Docker.PlatformUp(1));
+        up.Join();
+      }
+    }
+
     [Theory]
     [InlineData(false, "Running", "no Compose file")]
     [InlineData(true, null, "docker-compose.exe not found")]

@@ -111,7 +111,7 @@ namespace Gluesync.Setup {
                 if (RunningContainers() > 0) return true;
                 if (timeoutSeconds <= 0) return false;
                 Thread.Sleep(10000);
-                if (DateTime.UtcNow >= deadline) return false;
+                if (DateTime.UtcNow >= deadline) return RunningContainers() > 0;
             }
         }
     }

@@ -27,7 +27,7 @@ namespace Gluesync.Setup {
     public static string NormalizeFolder(string f) {
       if (string.IsNullOrWhiteSpace(f)) return DefaultInstallFolder;
       f = f.Trim().Trim('"').Trim();
-      if (f.EndsWith(@"\.") || f.EndsWith("/.")) f = f.Substring(0, f.Length - 2);
+      if (f.EndsWith(@"\.") || f.EndsWith("/.")) f = f.Substring(0, f.Length - 1);
       if (Path.DirectorySeparatorChar == '\\') { try { f = Path.GetFullPath(f); } catch { } }
       while (f.Length > 3 && (f.EndsWith(@"\") || f.EndsWith("/"))) f = f.Substring(0, f.Length - 1);
       return f;

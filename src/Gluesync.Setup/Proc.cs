@@ -44,6 +44,7 @@ namespace Gluesync.Setup {
           p.BeginErrorReadLine();
           if (!p.WaitForExit(timeoutMs)) {
             try { p.Kill(); } catch { }
+            p.WaitForExit();
             r.ExitCode = -1;
             take(r.StdErr, file + " timed out after " + timeoutMs + " ms");
             return r;
